@@ -1,0 +1,10 @@
+namespace StfsSharp.Models;
+
+public enum StfsPackageKind
+{
+	// Xbox Live Arcade.
+	Xbla,
+
+	// Xbox Live Indie Games.
+	Xblig
+}
