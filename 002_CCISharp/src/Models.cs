@@ -40,5 +40,5 @@ public sealed record CciReaderOptions
     /// it cannot be set through the public API, so options built by outside callers keep that
     /// default.
     /// </summary>
-    internal long MaxIndexBytes { get; init; } = CciDecoder.MaxIndexBytes;
+    internal long MaxIndexBytes { get; init; } = CciFormat.MaxIndexBytes;
 }
