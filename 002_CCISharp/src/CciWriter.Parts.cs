@@ -26,14 +26,13 @@ public static partial class CciWriter
 		var header = new byte[CciFormat.HeaderSize];
 		FileStream? output = null;
 		long position = 0;
-		long records = 0;
 		long sectors = 0;
 		long bytesOut = 0;
 		var error = CciError.None;
 		try {
 			using var pipeline = new CciSectorPipeline(source, options.Level, options.Jobs, options.CancellationToken);
 			while (pipeline.TryNext(out var block, out var compressed)) {
-				if (output is null || (split && records + block.Length > options.SplitBytes)) {
+				if (output is null || (split && position - CciFormat.HeaderSize + block.Length > options.SplitBytes)) {
 					if (output is not null) {
 						error = EndPart();
 						output.Dispose();
@@ -51,7 +50,6 @@ public static partial class CciWriter
 					// The header is written again once the part's size and index offset are known.
 					output.Write(header);
 					position = CciFormat.HeaderSize;
-					records = 0;
 					bytesOut += CciFormat.HeaderSize;
 					entries.Clear();
 				}
@@ -62,7 +60,6 @@ public static partial class CciWriter
 				entries.Add((uint)(position >> CciFormat.IndexAlignment) | (compressed ? 0x80000000u : 0u));
 				output.Write(block);
 				position += block.Length;
-				records += block.Length;
 				bytesOut += block.Length;
 				sectors++;
 				if (sectors % interval == 0) {
