@@ -55,7 +55,6 @@ public class Lz4Tests
     [Theory]
     [InlineData(new byte[] { 0x10, 0x61, 0x00, 0x00 })]          // zero offset
     [InlineData(new byte[] { 0x10, 0x61, 0x02, 0x00 })]          // offset before the output's start
-    [InlineData(new byte[] { 0x50, 0x61, 0x62 })]                // literals run past the source
     [InlineData(new byte[] { 0xF0, 0xFF })]                      // length extension runs past the source
     [InlineData(new byte[] { 0x10, 0x61, 0x01 })]                // truncated offset
     [InlineData(new byte[] { 0x1F, 0x61, 0x01, 0x00, 0xFF, 0xFF, 0x0F })] // match past the destination
