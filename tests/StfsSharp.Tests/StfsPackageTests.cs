@@ -50,6 +50,7 @@ public sealed class StfsPackageTests : IDisposable
 
     [Theory]
     [InlineData("Test Title", 0xD0000u, "Test Title", StfsPackageKind.Xbla)]
+    [InlineData("Café: Zoë", 0xD0000u, "Café_ Zoë", StfsPackageKind.Xbla)]
     [InlineData("", 0x2000000u, "4D5307E6", StfsPackageKind.Xblig)]
     public void OpenReadsInfoAndEntries(string title, uint contentType, string shownTitle, StfsPackageKind kind)
     {

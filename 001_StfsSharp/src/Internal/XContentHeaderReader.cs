@@ -125,7 +125,7 @@ internal static class XContentHeaderReader
 
 		foreach (char c in name)
 		{
-			if (c >= TitleNameLength || char.IsControl(c)) continue;
+			if (char.IsControl(c)) continue;
 
 			sb.Append(c is '<' or '>' or ':' or '"' or '/' or '\\' or
 				'|' or '?' or '*' ? '_' : c);
