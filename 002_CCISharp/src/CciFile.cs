@@ -145,7 +145,11 @@ public sealed class CciFile : IDisposable
         options ??= new CciReaderOptions();
         if (!stream.CanRead || !stream.CanSeek || options.MaxSectorSpan < 2048) return CciError.InvalidArgument;
         CciError error = LoadPart(stream, ownsStream, string.Empty, 0, options, out Part? part);
-        if (error != CciError.None || part is null) return error;
+        if (error != CciError.None || part is null)
+        {
+            if (ownsStream) stream.Dispose();
+            return error;
+        }
         try
         {
             cci = new CciFile([part], options.MaxSectorSpan);
@@ -407,7 +411,7 @@ public sealed class CciFile : IDisposable
                     else if (deep)
                     {
                         CciError e = ReadSector(part.StartSector + i, scratch);
-                        if (e != CciError.None) { issues.Add(new CciValidationIssue(p, i, e.ToMessage())); structural = true; }
+                        if (e != CciError.None) issues.Add(new CciValidationIssue(p, i, e.ToMessage()));
                     }
                 }
             }
@@ -416,7 +420,7 @@ public sealed class CciFile : IDisposable
         // Ratio of encoded file bytes to logical bytes. A zero Length gives 0 instead of a
         // division by zero. Parts whose stream has no length add 0 to CompressedSize.
         report = new CciValidationReport(issues.Count == 0, _partInfos, TotalSectors, (ulong)Length, CompressedSize, Length == 0 ? 0 : (double)CompressedSize / Length, issues);
-        return issues.Count == 0 ? CciError.None : (structural ? CciError.CorruptSector : CciError.InvalidIndex);
+        return issues.Count == 0 ? CciError.None : (structural ? CciError.InvalidIndex : CciError.CorruptSector);
     }
 
     public void Dispose()
