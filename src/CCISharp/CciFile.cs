@@ -58,11 +58,11 @@ public sealed class CciFile : IDisposable
                 fileLength = 0;
             }
             compressed += fileLength;
-            _partInfos[i] = new CciPartInfo(p.Path, p.StartSector, sectors, sectors * 2048, fileLength, p.Header.IndexOffset);
+            _partInfos[i] = new CciPartInfo(p.Path, p.StartSector, sectors, sectors * CciFormat.SectorSize, fileLength, p.Header.IndexOffset);
         }
         TotalSectors = total;
         // Example: 1,000,000 sectors give a Length of 2,048,000,000 bytes.
-        Length = checked((long)(total * 2048));
+        Length = checked((long)(total * CciFormat.SectorSize));
         CompressedSize = compressed;
     }
 
@@ -85,7 +85,7 @@ public sealed class CciFile : IDisposable
         options ??= new CciReaderOptions();
         // A span limit below one sector would reject every raw record, since those are exactly
         // 2048 bytes.
-        if (options.MaxSectorSpan < 2048) return CciError.InvalidArgument;
+        if (options.MaxSectorSpan < CciFormat.SectorSize) return CciError.InvalidArgument;
         List<string> paths = DiscoverParts(path);
         if (paths.Count == 0) return CciError.NotFound;
 
@@ -143,7 +143,7 @@ public sealed class CciFile : IDisposable
         cci = null;
         if (stream is null) return CciError.InvalidArgument;
         options ??= new CciReaderOptions();
-        if (!stream.CanRead || !stream.CanSeek || options.MaxSectorSpan < 2048) return CciError.InvalidArgument;
+        if (!stream.CanRead || !stream.CanSeek || options.MaxSectorSpan < CciFormat.SectorSize) return CciError.InvalidArgument;
         CciError error = LoadPart(stream, ownsStream, string.Empty, 0, options, out Part? part);
         if (error != CciError.None || part is null)
         {
@@ -175,9 +175,9 @@ public sealed class CciFile : IDisposable
         long length;
         try { length = stream.Length; }
         catch (IOException) { return CciError.Io; }
-        if (length < 32) return CciError.Truncated;
+        if (length < CciFormat.HeaderSize) return CciError.Truncated;
 
-        var header = new byte[32];
+        var header = new byte[CciFormat.HeaderSize];
         try
         {
             stream.Seek(0, SeekOrigin.Begin);
@@ -197,7 +197,7 @@ public sealed class CciFile : IDisposable
         long indexLength = checked(((long)h.SectorCount + 1L) * 4);
         if (indexLength > options.MaxIndexBytes) return CciError.InvalidIndex;
         // The length test is written as a subtraction so that offset plus length cannot overflow.
-        if (offset < 32 || offset > length || indexLength > length - offset) return CciError.InvalidIndex;
+        if (offset < CciFormat.HeaderSize || offset > length || indexLength > length - offset) return CciError.InvalidIndex;
 
         int indexByteCount = (int)indexLength;
         // The pool may return a larger array; only the first indexByteCount bytes are parsed.
@@ -229,8 +229,8 @@ public sealed class CciFile : IDisposable
     private static List<string> DiscoverParts(string path)
     {
         var paths = new List<string> { path };
-        if (!path.EndsWith(".cci", StringComparison.OrdinalIgnoreCase)) return paths;
-        string withoutExtension = path[..^4];
+        if (!path.EndsWith(CciFormat.Extension, StringComparison.OrdinalIgnoreCase)) return paths;
+        string withoutExtension = path[..^CciFormat.Extension.Length];
         int dot = withoutExtension.LastIndexOf('.');
         if (dot < 0 || dot == withoutExtension.Length - 1) return paths;
         string digits = withoutExtension[(dot + 1)..];
@@ -239,7 +239,7 @@ public sealed class CciFile : IDisposable
             return paths;
         string prefix = withoutExtension[..dot];
         if (prefix.Length == 0) return paths;
-        string suffix = path[^4..];
+        string suffix = path[^CciFormat.Extension.Length..];
         var chain = new List<string>(9);
         for (int i = 1; i < int.MaxValue; i++)
         {
@@ -272,7 +272,7 @@ public sealed class CciFile : IDisposable
     public CciError ReadSector(ulong sector, Span<byte> buffer)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        if (buffer.Length < 2048) return CciError.InvalidArgument;
+        if (buffer.Length < CciFormat.SectorSize) return CciError.InvalidArgument;
         Part? part = FindPart(sector);
         if (part is null) return CciError.Range;
         int index = checked((int)(sector - part.StartSector));
@@ -314,18 +314,18 @@ public sealed class CciFile : IDisposable
         // Compares against the remaining length instead of adding, so a large offset cannot
         // overflow.
         if (offset >= (ulong)Length || (ulong)buffer.Length > (ulong)(Length - (long)offset)) return CciError.Range;
-        byte[] scratch = ArrayPool<byte>.Shared.Rent(2048);
+        byte[] scratch = ArrayPool<byte>.Shared.Rent(CciFormat.SectorSize);
         try
         {
             int copied = 0;
             while (copied < buffer.Length)
             {
                 long absolute = (long)offset + copied;
-                ulong sector = (ulong)absolute / 2048;
-                int start = (int)(absolute % 2048);
+                ulong sector = (ulong)absolute / CciFormat.SectorSize;
+                int start = (int)(absolute % CciFormat.SectorSize);
                 CciError e = ReadSector(sector, scratch);
                 if (e != CciError.None) return e;
-                int n = Math.Min(2048 - start, buffer.Length - copied);
+                int n = Math.Min(CciFormat.SectorSize - start, buffer.Length - copied);
                 scratch.AsSpan(start, n).CopyTo(buffer.Slice(copied)); copied += n;
             }
             return CciError.None;
@@ -350,7 +350,7 @@ public sealed class CciFile : IDisposable
         catch (IOException) { return CciError.Io; }
 
         string temp = outputPath + ".tmp";
-        byte[] sector = ArrayPool<byte>.Shared.Rent(2048);
+        byte[] sector = ArrayPool<byte>.Shared.Rent(CciFormat.SectorSize);
         CciError error = CciError.None;
         try
         {
@@ -368,9 +368,9 @@ public sealed class CciFile : IDisposable
                     options.CancellationToken.ThrowIfCancellationRequested();
                     error = ReadSector(sectorNumber, sector);
                     if (error != CciError.None) break;
-                    output.Write(sector, 0, 2048); written += 2048;
+                    output.Write(sector, 0, CciFormat.SectorSize); written += CciFormat.SectorSize;
                     if ((long)sectorNumber % interval == 0)
-                        options.Progress?.Report(new CciProgress((long)sectorNumber, (long)TotalSectors, (long)sectorNumber * 2048, written));
+                        options.Progress?.Report(new CciProgress((long)sectorNumber, (long)TotalSectors, (long)sectorNumber * CciFormat.SectorSize, written));
                 }
                 // The final full-progress report is sent only when every sector was written.
                 if (error == CciError.None)
@@ -394,7 +394,7 @@ public sealed class CciFile : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         var issues = new List<CciValidationIssue>();
-        byte[] scratch = ArrayPool<byte>.Shared.Rent(2048);
+        byte[] scratch = ArrayPool<byte>.Shared.Rent(CciFormat.SectorSize);
         bool structural = false;
         try
         {

@@ -11,7 +11,7 @@ public readonly record struct CciHeader(ulong UncompressedSize, ulong IndexOffse
     /// <summary>
     /// Counts whole sectors only; TryRead rejects sizes that are not a multiple of 2048.
     /// </summary>
-    public ulong SectorCount => UncompressedSize / 2048;
+    public ulong SectorCount => UncompressedSize / CciFormat.SectorSize;
 
     /// <summary>
     /// Fields are checked in file order, and the first failing check decides the error code.
@@ -19,24 +19,24 @@ public readonly record struct CciHeader(ulong UncompressedSize, ulong IndexOffse
     public static CciError TryRead(ReadOnlySpan<byte> source, out CciHeader header)
     {
         header = default;
-        if (source.Length < 32) return CciError.Truncated;
-        if (BinaryPrimitives.ReadUInt32LittleEndian(source) != 0x4D494343u) return CciError.InvalidHeader;
-        if (BinaryPrimitives.ReadUInt32LittleEndian(source[4..]) != 32u) return CciError.UnsupportedHeaderSize;
+        if (source.Length < CciFormat.HeaderSize) return CciError.Truncated;
+        if (BinaryPrimitives.ReadUInt32LittleEndian(source) != CciFormat.Magic) return CciError.InvalidHeader;
+        if (BinaryPrimitives.ReadUInt32LittleEndian(source[4..]) != CciFormat.HeaderSize) return CciError.UnsupportedHeaderSize;
 
         ulong uncompressedSize = BinaryPrimitives.ReadUInt64LittleEndian(source[8..]);
-        if (uncompressedSize == 0 || uncompressedSize % 2048 != 0) return CciError.InvalidSize;
+        if (uncompressedSize == 0 || uncompressedSize % CciFormat.SectorSize != 0) return CciError.InvalidSize;
 
         ulong indexOffset = BinaryPrimitives.ReadUInt64LittleEndian(source[16..]);
-        if (indexOffset < 32) return CciError.InvalidIndex;
+        if (indexOffset < CciFormat.HeaderSize) return CciError.InvalidIndex;
 
         uint blockSize = BinaryPrimitives.ReadUInt32LittleEndian(source[24..]);
-        if (blockSize != 2048u) return CciError.UnsupportedBlockSize;
+        if (blockSize != CciFormat.SectorSize) return CciError.UnsupportedBlockSize;
 
         byte version = source[28];
-        if (version != 1) return CciError.UnsupportedVersion;
+        if (version != CciFormat.Version) return CciError.UnsupportedVersion;
 
         byte alignment = source[29];
-        if (alignment != 2)
+        if (alignment != CciFormat.IndexAlignment)
             return CciError.UnsupportedIndexAlignment;
 
         header = new CciHeader(uncompressedSize, indexOffset, blockSize, version, alignment);
@@ -48,15 +48,15 @@ public readonly record struct CciHeader(ulong UncompressedSize, ulong IndexOffse
     /// </summary>
     public void Write(Span<byte> destination)
     {
-        if (destination.Length < 32)
+        if (destination.Length < CciFormat.HeaderSize)
             throw new ArgumentException("Destination must be at least 32 bytes.", nameof(destination));
 
-        destination[..32].Clear();
-        BinaryPrimitives.WriteUInt32LittleEndian(destination, 0x4D494343u);
-        BinaryPrimitives.WriteUInt32LittleEndian(destination[4..], 32u);
+        destination[..CciFormat.HeaderSize].Clear();
+        BinaryPrimitives.WriteUInt32LittleEndian(destination, CciFormat.Magic);
+        BinaryPrimitives.WriteUInt32LittleEndian(destination[4..], CciFormat.HeaderSize);
         BinaryPrimitives.WriteUInt64LittleEndian(destination[8..], UncompressedSize);
         BinaryPrimitives.WriteUInt64LittleEndian(destination[16..], IndexOffset);
-        BinaryPrimitives.WriteUInt32LittleEndian(destination[24..], 2048u);
+        BinaryPrimitives.WriteUInt32LittleEndian(destination[24..], CciFormat.SectorSize);
         destination[28] = Version;
         destination[29] = IndexAlignment;
     }

@@ -15,7 +15,7 @@ internal sealed class CciIndex
     /// <summary>
     /// Uses the low 31 bits times 4. Example: entry 0x80000010 is an LZ4 record at offset 64.
     /// </summary>
-    public static long Position(uint entry) => (long)(entry & 0x7FFFFFFFu) << 2;
+    public static long Position(uint entry) => (long)(entry & 0x7FFFFFFFu) << CciFormat.IndexAlignment;
     public static bool IsLz4(uint entry) => (entry & 0x80000000u) != 0;
 
     public static CciError TryRead(ReadOnlySpan<byte> raw, int sectorCount, ulong indexOffset, int maxSectorSpan, bool validate, out CciIndex? index)
@@ -28,7 +28,7 @@ internal sealed class CciIndex
         // sector.
         if (validate)
         {
-            if (entries.Length == 0 || Position(entries[0]) < 32) return CciError.InvalidIndex;
+            if (entries.Length == 0 || Position(entries[0]) < CciFormat.HeaderSize) return CciError.InvalidIndex;
             long previous = Position(entries[0]);
             for (int i = 1; i < entries.Length; i++)
             {
@@ -36,7 +36,7 @@ internal sealed class CciIndex
                 // A record's type comes from the entry that starts it, not the one that ends it.
                 bool lz4 = IsLz4(entries[i - 1]);
                 if (current < previous || span <= 0 || span > maxSectorSpan) return CciError.InvalidIndex;
-                if (!lz4 && span != 2048) return CciError.InvalidIndex;
+                if (!lz4 && span != CciFormat.SectorSize) return CciError.InvalidIndex;
                 if (lz4 && span < 2) return CciError.InvalidIndex;
                 previous = current;
             }
@@ -55,8 +55,8 @@ internal sealed class CciIndex
         long next = Position(_entries[sector + 1]);
         long span = next - offset;
         lz4 = IsLz4(_entries[sector]);
-        if (offset < 32 || span <= 0 || span > maxSectorSpan) return false;
-        if (!lz4 && span != 2048) return false;
+        if (offset < CciFormat.HeaderSize || span <= 0 || span > maxSectorSpan) return false;
+        if (!lz4 && span != CciFormat.SectorSize) return false;
         if (lz4 && span < 2) return false;
         length = (int)span; return true;
     }

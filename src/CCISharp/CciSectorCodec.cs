@@ -2,7 +2,7 @@ namespace CCISharp;
 
 internal static class CciSectorCodec
 {
-    private const int SectorSize = 2048;
+    private const int SectorSize = CciFormat.SectorSize;
 
     /// <summary>
     /// Raw records must be exactly 2048 bytes. LZ4 records hold a padding count of 0 to 3, the

@@ -9,7 +9,7 @@ namespace CCISharp;
 /// </summary>
 internal sealed class CciSectorEncoder : IDisposable
 {
-    private const int SectorSize = 2048;
+    private const int SectorSize = CciFormat.SectorSize;
     private readonly int _level;
     private readonly int _acceleration;
     private readonly int[]? _hashTable;

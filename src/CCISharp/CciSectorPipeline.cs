@@ -9,7 +9,7 @@ namespace CCISharp;
 /// </summary>
 internal sealed class CciSectorPipeline : IDisposable
 {
-	private const int SectorSize = 2048;
+	private const int SectorSize = CciFormat.SectorSize;
 
 	private readonly Stream _source;
 	private readonly int _level;

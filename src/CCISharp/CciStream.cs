@@ -6,7 +6,7 @@ namespace CCISharp;
 /// </summary>
 public sealed class CciStream : Stream
 {
-	private const int CacheBytes = 2048;
+	private const int CacheBytes = CciFormat.SectorSize;
 	private readonly CciFile _file;
 	private readonly byte[] _sector = new byte[CacheBytes];
 	private long _position;

@@ -48,14 +48,14 @@ public static partial class CciWriter
 		var split = options.SplitBytes > 0;
 		string complete;
 		string baseName;
-		if (outputPath.EndsWith(".cci", StringComparison.OrdinalIgnoreCase)) {
+		if (outputPath.EndsWith(CciFormat.Extension, StringComparison.OrdinalIgnoreCase)) {
 			complete = outputPath;
 			// Only a trailing .cci is stripped for part names, so "game.cci" gives parts
 			// "game.1.cci", "game.2.cci" and so on.
-			baseName = outputPath[..^".cci".Length];
+			baseName = outputPath[..^CciFormat.Extension.Length];
 		}
 		else {
-			complete = outputPath + ".cci";
+			complete = outputPath + CciFormat.Extension;
 			baseName = outputPath;
 		}
 		if (!options.Overwrite) {
@@ -115,7 +115,7 @@ public static partial class CciWriter
 		string basePath,
 		int partNumber)
 	{
-		return basePath + "." + partNumber.ToString(CultureInfo.InvariantCulture) + ".cci";
+		return basePath + "." + partNumber.ToString(CultureInfo.InvariantCulture) + CciFormat.Extension;
 	}
 
 	internal static int Acceleration(
@@ -132,11 +132,11 @@ public static partial class CciWriter
 		if (options.Level is < 0 or > 12) {
 			return CciError.InvalidArgument;
 		}
-		if (options.Jobs is < 1 or > 64) {
+		if (options.Jobs is < 1 or > CciWriteOptions.MaxJobs) {
 			return CciError.InvalidArgument;
 		}
 		// A split size must hold at least one 2048-byte sector.
-		if (options.SplitBytes > 0 && options.SplitBytes < 2048) {
+		if (options.SplitBytes > 0 && options.SplitBytes < CciFormat.SectorSize) {
 			return CciError.InvalidArgument;
 		}
 		if (options.BufferSize < 4096) {
