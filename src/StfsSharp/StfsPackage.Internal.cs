@@ -202,9 +202,9 @@ public sealed partial class StfsPackage
             var depth = 0;
             for (var parent = rawEntry.ParentIndex; parent != ushort.MaxValue; parent = raw[parent].ParentIndex)
             {
-                if (++depth > 64)
+                if (++depth > StfsConstants.MaxDirectoryDepth)
                 {
-                    throw new InvalidDataException($"STFS directory depth exceeds {64} at '{rawEntry.Name}'.");
+                    throw new InvalidDataException($"STFS directory depth exceeds {StfsConstants.MaxDirectoryDepth} at '{rawEntry.Name}'.");
                 }
             }
 
@@ -243,8 +243,10 @@ public sealed partial class StfsPackage
         }
 
         var contentType = XContentHeaderReader.ReadContentType(header);
-        // Only these content types are accepted. 0xD0000 is the one reported as XBLA.
-        return contentType is 0x2 or 0xD0000 or 0x2000000;
+        // Only these content types are accepted. ContentTypeXbla is the one reported as XBLA.
+        return contentType is XContentHeaderReader.ContentTypeXblig
+            or XContentHeaderReader.ContentTypeXbla
+            or XContentHeaderReader.ContentTypeCommunityGame;
     }
 
     /// <summary>

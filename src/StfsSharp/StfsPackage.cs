@@ -180,7 +180,7 @@ public sealed partial class StfsPackage : IDisposable
         }
 
         var contentType = XContentHeaderReader.ReadContentType(header);
-        var kind = contentType == 0xD0000
+        var kind = contentType == XContentHeaderReader.ContentTypeXbla
             ? StfsPackageKind.Xbla
             : StfsPackageKind.Xblig;
         var titleId = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(TitleIdOffset));
