@@ -25,7 +25,7 @@ public sealed partial class StfsPackage
             // Blocks beyond the end of the file are reported once and are not hashed.
             var maxAddressableBlocks = Math.Max(0L, (_streamLength - _firstBlockOffset) / BlockSize);
             var limit = Math.Min(_totalBlockCount, maxAddressableBlocks);
-            if ((ulong)_totalBlockCount > (ulong)maxAddressableBlocks)
+            if (_totalBlockCount > maxAddressableBlocks)
             {
                 issues.Add(new StfsValidationIssue(
                     "volume",

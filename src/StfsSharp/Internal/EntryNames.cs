@@ -73,10 +73,10 @@ internal static class EntryNames
 
 			// If the name is all spaces or dots, or would be left as "." or "..", every character
 			// is replaced. For example, "..." becomes "___".
-			bool allWhitespace = end == 0 ||
+			bool replaceAll = end == 0 ||
 				new string(chars, 0, end) is "." or "..";
 
-			for (int i = (allWhitespace ? 0 : end); i < chars.Length; ++i)
+			for (int i = (replaceAll ? 0 : end); i < chars.Length; ++i)
 			{
 				chars[i] = '_';
 			}
@@ -235,11 +235,9 @@ internal static class EntryNames
 
 	private static bool IsInvalidEntryChar(char c)
 	{
-		bool invalid = c is '/' or '\\' ||
+		return c is '/' or '\\' ||
 			(OperatingSystem.IsWindows() &&
 			 (c is ':' or '*' or '?' or '<' or '>' or '|' or '"' ||
 			  c < ' '));
-
-		return invalid;
 	}
 }
